@@ -76,6 +76,8 @@ namespace SuperMag.Forms
         {
             if (disposing && components != null)
             {
+                // Mono's NotifyIcon(IContainer) does not add the icon to the container.
+                notifyIcon.Dispose();
                 components.Dispose();
             }
             base.Dispose(disposing);
@@ -691,7 +693,7 @@ namespace SuperMag.Forms
         }
         private void itemClose_Click(object sender, System.EventArgs e)
         {
-            Dispose();
+            Close();
         }
         private void itemShow_Click(object sender, System.EventArgs e)
         {
