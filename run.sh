@@ -8,12 +8,13 @@ trap 'kill $pids 2>/dev/null' EXIT
 cd "$(dirname "$0")"
 mkdir -p bin/stub
 gcc -shared -fPIC -O2 -o bin/stub/libwinstub.so stubs/winstub.c -lX11 -lpthread -ldl
-export LD_LIBRARY_PATH="$PWD/bin/stub" MONO_CONFIG="$PWD/stubs/mono.config" MONO_HELP_VIEWER=xchm
+export LD_LIBRARY_PATH="$PWD/bin/stub" MONO_CONFIG="$PWD/stubs/mono.config" FONTCONFIG_FILE="$PWD/stubs/fonts.conf"
+export MONO_HELP_VIEWER=xchm
 if [ -z "$DISPLAY" ]; then
     export DISPLAY=:37
     Xvfb $DISPLAY -screen 0 1024x768x24 >/dev/null 2>&1 &
     pids="$!"
-    sleep 1
+    for i in $(seq 50); do [ -e /tmp/.X11-unix/X37 ] && break; sleep 0.1; done
 fi
 if [ "$1" = test ]; then
     dotnet test tests

@@ -30,6 +30,7 @@ static XImage *snapshot;                /* the screen as read when the mouse hoo
 static volatile int hookGeneration, hooking;
 static pthread_mutex_t hookLock = PTHREAD_MUTEX_INITIALIZER;  /* held while the hook is called */
 static pthread_t hookThread;
+static POINT hookPoint;                 /* the pointer as the hook last saw it */
 
 typedef struct { intptr_t hWnd; int id, vk; unsigned modifiers; KeyCode code; } HotKey;
 static HotKey hotKeys[16];
@@ -201,14 +202,13 @@ int StretchBlt(int hDCDest, int xDest, int yDest, int widthDest, int heightDest,
 static void *PollPointer(void *hookProc)
 {
     int generation = hookGeneration;
-    POINT last, point;
-    GetCursorPos(&last);
+    POINT point;
     while (hooking && generation == hookGeneration)
     {
-        if (GetCursorPos(&point) && (point.x != last.x || point.y != last.y))
+        if (GetCursorPos(&point) && (point.x != hookPoint.x || point.y != hookPoint.y))
         {
             MSLLHOOKSTRUCT data = { point, 0, 0, 0, 0 };
-            last = point;
+            hookPoint = point;
             pthread_mutex_lock(&hookLock);
             if (hooking && generation == hookGeneration)
             {
@@ -223,7 +223,7 @@ static void *PollPointer(void *hookProc)
 
 intptr_t SetWindowsHookEx(int idHook, HOOKPROC hookProc, intptr_t hMod, int threadId)
 {
-    if (idHook != 14 || hooking || !X())                            /* WH_MOUSE_LL */
+    if (idHook != 14 || hooking || !GetCursorPos(&hookPoint))       /* WH_MOUSE_LL */
     {
         return 0;
     }
