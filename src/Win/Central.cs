@@ -7,7 +7,7 @@ namespace SuperMag.Win
     /// <summary>
     /// Central: starts the program and holds its mouse hook and main form
     /// </summary>
-    public class Central
+    public static class Central
     {
         /// <summary>
         /// the mouse hook; it exists before MainForm, whose constructor may start it

@@ -37,7 +37,8 @@ namespace SuperMag.Win
         {
             if (nCode == Win32.HC_ACTION && (int)wParam == Win32.WM_MOUSEMOVE)
             {
-                // MSLLHOOKSTRUCT starts with the cursor's screen point.
+                // MSLLHOOKSTRUCT starts with the cursor's screen point. The hook may be called on
+                // another thread (it is under Mono's stand-in), so the form moves on its own.
                 Point point = new Point(Marshal.ReadInt32(lParam), Marshal.ReadInt32(lParam, 4));
                 Central.MainForm.BeginInvoke(new Action<Point>(Central.MainForm.SetLocation), point);
             }

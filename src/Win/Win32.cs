@@ -15,7 +15,6 @@ namespace SuperMag.Win
         public const int HC_ACTION = 0;
         public const int MOD_ALT = 0x0001;
         public const int MOD_CONTROL = 0x0002;
-        public const int MOD_SHIFT = 0x0004;
         /// <summary>
         /// hook procedure of SetWindowsHookEx
         /// </summary>
