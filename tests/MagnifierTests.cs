@@ -91,8 +91,14 @@ namespace SuperMag.Tests
                 hidden.Close();
             }
             MainForm shown = Central.Start(new string[0]);
-            Assert.True(shown.Visible);
-            shown.Close();
+            try
+            {
+                Assert.True(shown.Visible);
+            }
+            finally
+            {
+                shown.Close();
+            }
         }
 
         [Fact]
@@ -357,8 +363,16 @@ namespace SuperMag.Tests
                 TestForm.Item(main, "Exit").PerformClick();
             };
             Application.Idle += exit;
-            Application.Run(main);
-            Assert.True(main.IsDisposed);
+            using (System.Windows.Forms.Timer stop = new System.Windows.Forms.Timer())
+            {
+                stop.Interval = 5000;
+                stop.Tick += (sender, e) => Application.ExitThread();    // ends a run that Exit does not end
+                stop.Start();
+                Application.Run(main);
+            }
+            bool exited = main.IsDisposed;
+            main.Dispose();
+            Assert.True(exited);
             Assert.False(Win32.UnregisterHotKey(handle, (int)HotKey.Hide));
             MovePointer(new Point(200, 150));              // a hook left running would call the disposed form
             WaitFor(() => false, 300);
