@@ -76,7 +76,8 @@ namespace SuperMag.Forms
         {
             if (disposing && components != null)
             {
-                // Mono's NotifyIcon(IContainer) does not add the icon to the container.
+                // Mono's NotifyIcon(IContainer) leaves the icon out of the container; undisposed,
+                // its finalizer hangs Mono's exit.
                 notifyIcon.Dispose();
                 components.Dispose();
             }
