@@ -48,6 +48,7 @@ static Display *X(void)
 static int NewObject(int kind, int width, int height)
 {
     int h = 2;
+    pthread_mutex_lock(&lock);
     if (!objects)
     {
         objectCount = 2;
@@ -67,6 +68,7 @@ static int NewObject(int kind, int width, int height)
     {
         objects[h].pixels = calloc((size_t)width * height, 4);
     }
+    pthread_mutex_unlock(&lock);
     return h;
 }
 
@@ -99,10 +101,7 @@ int GetDesktopWindow(void)
 
 int GetWindowDC(int hWnd)
 {
-    pthread_mutex_lock(&lock);
-    int h = (hWnd == 0x10010 && X()) ? NewObject(DESKTOP_DC, 0, 0) : 0;
-    pthread_mutex_unlock(&lock);
-    return h;
+    return (hWnd == 0x10010 && X()) ? NewObject(DESKTOP_DC, 0, 0) : 0;
 }
 
 static int Delete(int h, int kind)
@@ -125,18 +124,12 @@ int ReleaseDC(int hWnd, int hDC)
 
 int CreateCompatibleDC(int hDC)
 {
-    pthread_mutex_lock(&lock);
-    int h = NewObject(MEMORY_DC, 0, 0);
-    pthread_mutex_unlock(&lock);
-    return h;
+    return NewObject(MEMORY_DC, 0, 0);
 }
 
 int CreateCompatibleBitmap(int hDC, int width, int height)
 {
-    pthread_mutex_lock(&lock);
-    int h = (width > 0 && height > 0) ? NewObject(BITMAP, width, height) : 0;
-    pthread_mutex_unlock(&lock);
-    return h;
+    return (width > 0 && height > 0) ? NewObject(BITMAP, width, height) : 0;
 }
 
 int SelectObject(int hDC, int hObject)
