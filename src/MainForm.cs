@@ -489,6 +489,7 @@ namespace SuperMag.Forms
                 this.SetImage = Image.FromHbitmap(new IntPtr(hBitmap));
 
                 this.Cleanup(hBitmap, hDC, hMemDC);
+                GDI32.DeleteDC(hOld);
             }
             catch (Exception)
             {
@@ -738,6 +739,7 @@ namespace SuperMag.Forms
         {
             Bitmap b = new Bitmap(myImage);
             Color foreColor = b.GetPixel(cP.X, cP.Y);
+            b.Dispose();
             // ToArgb gives eight hex digits including alpha. Substring(2) drops the alpha byte, so
             // 0xFF336699 becomes "336699".
             txtColor = String.Format("{0:x6}", foreColor.ToArgb()).Substring(2).ToUpper();

@@ -114,6 +114,8 @@ namespace SuperMag.Tests
                     Assert.Equal(Colour.ToArgb(), painted.GetPixel(this.form.Centre.X, this.form.Centre.Y).ToArgb());
                     Assert.Equal(Color.Green.ToArgb(), painted.GetPixel(this.form.Centre.X, 2).ToArgb());
                 }
+                // the capture deleted every DC it made: the stand-in holds none after it
+                Assert.Equal(0, Enumerable.Range(2, 8).Count(h => GDI32.DeleteDC(h) != 0));
             }
         }
 
