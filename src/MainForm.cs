@@ -40,7 +40,7 @@ namespace SuperMag.Forms
         private bool track = false;                            // track mode: true/false
         private int sizeStep = 8;
         private Point trackPoint = new Point(0, 0);            // only tracking when the tracking is on: 'track = true'
-        private bool leftDown;
+        private bool rightDown;
         private bool drag = false;                                // dragging mode: true/false
         private bool ignore;
         private int dragXDelta;                                // for "ResizeHorizontal()"
@@ -305,7 +305,7 @@ namespace SuperMag.Forms
         /// <param name="point"></param>
         public void SetLocation(Point point)
         {
-            if (leftDown)
+            if (rightDown)
             {
                 // Any cursor movement while the button is held turns the gesture into a resize
                 // drag instead of a click.
@@ -639,7 +639,7 @@ namespace SuperMag.Forms
         {
             if (e.Button == MouseButtons.Right)
             {
-                leftDown = true;
+                rightDown = true;
                 dragXDelta = 0;
                 dragYDelta = 0;
             }
@@ -648,7 +648,7 @@ namespace SuperMag.Forms
         {
             if (e.Button == MouseButtons.Right)
             {
-                leftDown = false;
+                rightDown = false;
                 if (drag)
                 {
                     // Ending a drag recentres the window and captures again, because the image was
