@@ -564,7 +564,7 @@ namespace SuperMag.Forms
                     this.Height = (i * (zoomFactor * 2)) + zoomFactor;
                 }
                 // Moves the window again so it stays centred on the cursor at its new size.
-                this.SetLocation(new Point(this.currentPoint.X, this.currentPoint.Y));
+                this.SetLocation(this.currentPoint);
             }
         }
         /// <summary>
@@ -593,7 +593,7 @@ namespace SuperMag.Forms
                     i = MIN_WIDTH / (zoomFactor * 2);
                     this.Width = (i * (zoomFactor * 2)) + zoomFactor;
                 }
-                this.SetLocation(new Point(this.currentPoint.X, this.currentPoint.Y));
+                this.SetLocation(this.currentPoint);
             }
         }
         /// <summary>
@@ -989,7 +989,7 @@ namespace SuperMag.Forms
                         {
                             // Here the mark is the current magnifier centre, not the system cursor
                             // position.
-                            this.trackPoint = new Point(currentPoint.X, currentPoint.Y);
+                            this.trackPoint = currentPoint;
                             track = true;
                         }
                         SetLocation(currentPoint);
