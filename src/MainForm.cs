@@ -395,8 +395,9 @@ namespace SuperMag.Forms
                     this.itemZoom8.Checked = true;
                     break;
             }
-            // The keyboard resize step is one full 2 * zoomFactor unit doubled by ResizeX/Y, so
-            // each key press changes the size by exactly two zoomed pixels per side.
+            // The keyboard resize step is one full 2 * zoomFactor unit, doubled by ResizeHorizontal
+            // and ResizeVertical, so each key press changes the size by exactly two zoomed pixels
+            // per side.
             sizeStep = this.zoomFactor * 2;
             // Widens the window to an odd multiple of zoomFactor (k * 2 * zoomFactor +
             // zoomFactor), so one zoomed pixel sits exactly at the centre under the cursor. For

@@ -14,7 +14,7 @@ using Xunit;
 namespace SuperMag.Tests
 {
     /// <summary>
-    /// MagnifierTests: each job of the magnifier, under the Windows API stand-in on X
+    /// MagnifierTests: what the magnifier does, under the Windows API stand-in on X
     /// </summary>
     public class MagnifierTests : IDisposable
     {
